@@ -102,9 +102,9 @@ internal sealed class HostBrowserProcessHandler : CefBrowserProcessHandler
                   ?? "https://engine.example/engine.html";
         if (System.Environment.GetEnvironmentVariable("LAVISIO_WINDOWED") == "1") // test harness: plain native popup window.
         {
-            var t = CefWindowInfo.Create();
-            t.SetAsPopup(System.IntPtr.Zero, "la Visio (windowed test)");
-            CefBrowserHost.CreateBrowser(t, new HostClient(), new CefBrowserSettings {
+            var windowInfo = CefWindowInfo.Create();
+            windowInfo.SetAsPopup(System.IntPtr.Zero, "la Visio (windowed test)");
+            CefBrowserHost.CreateBrowser(windowInfo, new HostClient(), new CefBrowserSettings {
                 BackgroundColor = new CefColor(0, 0, 0, 0) }, url, null, null);
             return;
         }
